@@ -1,0 +1,6 @@
+namespace Ixririo.Lib.License {
+    public class ResponseLicenseCheck {
+        public int status;
+        public int licenseStatus;    
+    }
+}
