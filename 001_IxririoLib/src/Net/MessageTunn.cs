@@ -30,6 +30,7 @@ namespace Ixririo.Lib.Net {
             SEND_TUNN_SERVER        = 0x52, // サーバ受信
             SEND_CLIENT_TUNN        = 0x53, // クライアント送信要求
             SEND_TUNN_CLIENT        = 0x54, // クライアント受信
+            NOTIFY_TUNN_CLIENT      = 0x55, // 一対一でない送信 : サーバーから全クライアントへ、クライアントからサーバーへ
         }
 
         // 送信データ
