@@ -16,28 +16,19 @@ namespace Tests
     /// <summary>ViewMain built as Program builds it, from an ini of the test's, with the stand-in hosts as proxy.</summary>
     public sealed class ViewFixture : IDisposable
     {
-        public const int MainPort = 29248, HttpPort = 28080, BouyomiPort = 28001;
+        public const int MainPort = 29248, HttpPort = HostsProcess.HttpPort, BouyomiPort = HostsProcess.BouyomiPort;
         public readonly HostsProcess Hosts;
         public ViewMain View;
         public readonly int DialogsAtStart;
 
         public ViewFixture()
         {
-            var many = string.Join(",", Enumerable.Range(0, 40).Select(i =>
-                "{\"text\":\"c" + i + "\",\"movieTime\":" + (i * 100) + ",\"time\":1765000000000}"));
-            Hosts = new HostsProcess("{\"versions\":{\"main\":\"02\",\"script\":\"03\"},\"movies\":[" +
-                "{\"id\":\"tube1\",\"site\":\"youtube\",\"title\":\"猫の動画\",\"comments\":[" +
-                "{\"text\":\"かわいい\",\"movieTime\":1500,\"time\":1765000000000}," +
-                "{\"text\":\"最初\",\"movieTime\":300,\"time\":1765000001000}," +
-                "{\"text\":\"ここすき\",\"movieTime\":1450,\"time\":1765000002000}]}," +
-                "{\"id\":\"tubeMany\",\"site\":\"youtube\",\"title\":\"長い動画\",\"comments\":[" + many + "]}," +
-                "{\"id\":\"sm1\",\"site\":\"nico\",\"title\":\"ニコニコの動画\",\"comments\":[]}]}",
-                "--http", "" + HttpPort, "--bouyomi", "" + BouyomiPort);
+            Hosts = HostsProcess.Shared;
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + HttpPort);
 
             string ini = Path.Combine(Path.GetTempPath(), "dctalk_" + Guid.NewGuid().ToString("N") + ".ini");
             File.WriteAllText(ini, "[DcTalkConfig]\r\nmainPort=" + MainPort + "\r\nbouyomiAddr=127.0.0.1\r\nbouyomiPort=" + BouyomiPort + "\r\n");
-            DialogsAtStart = Dialogs.Count;
+            DialogsAtStart = Dialogs.Texts.Count;
             var ready = new ManualResetEvent(false);
             Exception error = null;
             var gui = new Thread(() => {
@@ -80,7 +71,6 @@ namespace Tests
         public void Dispose()
         {
             View.Invoke(new MethodInvoker(View.Close));
-            Hosts.Dispose();
         }
     }
 
@@ -115,7 +105,7 @@ namespace Tests
         [Fact]
         public void NewMainVersionDialogAtStart()
         {
-            string text = Dialogs.WaitFor(t => t.Contains("Windowsアプリ"), 5000, f.DialogsAtStart);
+            string text = Dialogs.Texts.WaitFor(t => t.Contains("Windowsアプリ"), 5000, f.DialogsAtStart);
             Assert.Contains("現在のバージョン：01", text);
             Assert.Contains("新しいバージョン：02", text);
         }
@@ -123,16 +113,16 @@ namespace Tests
         [Fact]
         public void ScriptVersionDialogOnce()
         {
-            int start = Dialogs.Count;
+            int start = Dialogs.Texts.Count;
             f.Post("method=init&movieId=sm1&isNico=1&version=03");
-            Assert.Empty(Dialogs.Since(start));
+            Assert.Empty(Dialogs.Texts.Since(start));
             f.Post("method=init&movieId=sm1&isNico=1&version=01");
-            string text = Dialogs.WaitFor(t => t.Contains("ユーザースクリプト"), 10000, start);
+            string text = Dialogs.Texts.WaitFor(t => t.Contains("ユーザースクリプト"), 10000, start);
             Assert.Contains("現在のバージョン：01", text);
             Assert.Contains("新しいバージョン：03", text);
             f.Post("method=init&movieId=sm1&isNico=1&version=01");
             Thread.Sleep(500);
-            Assert.Single(Dialogs.Since(start));
+            Assert.Single(Dialogs.Texts.Since(start));
         }
 
         [Fact]
@@ -265,7 +255,7 @@ namespace Tests
                 var main = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(exe)) { IsBackground = true };
                 main.SetApartmentState(ApartmentState.STA);
                 main.Start();
-                string text = Dialogs.WaitFor(t => t.Contains("設定ファイルが存在しません。"), 20000);
+                string text = Dialogs.Texts.WaitFor(t => t.Contains("設定ファイルが存在しません。"), 20000);
                 return ended.WaitOne(5000) ? text : "not ended: " + text;
             }
         }

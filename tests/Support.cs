@@ -16,29 +16,16 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The stand-in hosts program (stubs/Hosts) run with a data file of the test's own.</summary>
-    public sealed class HostsProcess : IDisposable
+    /// <summary>Lines recorded from another thread, waited for by the tests.</summary>
+    public class Lines
     {
-        public readonly string DataPath = Path.Combine(Path.GetTempPath(), "hosts_" + Guid.NewGuid().ToString("N") + ".json");
-        private readonly Process process;
         private readonly List<string> lines = new List<string>();
 
-        public HostsProcess(string data, params string[] ports)
-        {
-            File.WriteAllText(DataPath, data);
-            string dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Hosts/bin/Debug/net10.0/Hosts.dll"));
-            var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" --stdin-exit 1 --data \"" + DataPath + "\" " + string.Join(" ", ports)) {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
-            };
-            process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) { lines.Add(e.Data); Monitor.PulseAll(lines); } };
-            process.BeginOutputReadLine();
-            WaitFor(l => l == "ready", 20000);
-        }
+        public void Add(string line) { lock (lines) { lines.Add(line); Monitor.PulseAll(lines); } }
 
         public int Count { get { lock (lines) return lines.Count; } }
 
-        /// <summary>Lines printed from index start on.</summary>
+        /// <summary>Lines recorded from index start on.</summary>
         public List<string> Since(int start) { lock (lines) return lines.Skip(start).ToList(); }
 
         public string WaitFor(Func<string, bool> match, int ms = 5000, int start = 0)
@@ -51,23 +38,42 @@ namespace Tests
                     string found = lines.Skip(start).FirstOrDefault(match);
                     if (found != null) return found;
                     int left = (int)(end - DateTime.Now).TotalMilliseconds;
-                    if (left <= 0) throw new TimeoutException("no such line; got: " + string.Join(" | ", lines.Skip(start)));
+                    if (left <= 0) throw new TimeoutException("not found; got: " + string.Join(" | ", lines.Skip(start)));
                     Monitor.Wait(lines, left);
                 }
             }
         }
+    }
 
-        public void Dispose()
+    /// <summary>The stand-in hosts program (stubs/Hosts), one for the whole run, with the tests' data file; it ends with the run.</summary>
+    public sealed class HostsProcess : Lines
+    {
+        public const int HttpPort = 28080, BouyomiPort = 28001, TunnPort = 28081, SmtpPort = 28025;
+        private static HostsProcess shared;
+        public static HostsProcess Shared { get { lock (typeof(HostsProcess)) return shared ?? (shared = new HostsProcess()); } }
+        public readonly string DataPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "hosts-test-data.json");
+        private readonly Process process;  // held: its standard input stays open while the run lasts
+
+        private HostsProcess()
         {
-            try { process.Kill(); } catch (InvalidOperationException) { }
-            File.Delete(DataPath);
+            string[] ports = { "--http", "" + HttpPort, "--bouyomi", "" + BouyomiPort, "--tunn", "" + TunnPort };
+            string dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Hosts/bin/Debug/net10.0/Hosts.dll"));
+            var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" --stdin-exit 1 --data \"" + DataPath + "\" " + string.Join(" ", ports)) {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
+            };
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Add("stderr: " + e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            WaitFor(l => l == "ready", 20000);
         }
     }
 
     /// <summary>Records the text of every message box that opens, and closes it.</summary>
     public static class Dialogs
     {
-        private static readonly List<string> texts = new List<string>();
+        public static readonly Lines Texts = new Lines();
 
         static Dialogs()
         {
@@ -81,7 +87,7 @@ namespace Tests
                         {
                             FieldInfo field = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
                             if (field == null || !f.Visible) continue;
-                            lock (texts) { texts.Add((string)field.GetValue(f)); Monitor.PulseAll(texts); }
+                            Texts.Add((string)field.GetValue(f));
                             f.Invoke(new MethodInvoker(f.Close));
                         }
                     }
@@ -89,26 +95,6 @@ namespace Tests
                 }
             }) { IsBackground = true }.Start();
         }
-
-        public static int Count { get { lock (texts) return texts.Count; } }
-
-        public static string WaitFor(Func<string, bool> match, int ms = 10000, int start = 0)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            lock (texts)
-            {
-                while (true)
-                {
-                    string found = texts.Skip(start).FirstOrDefault(match);
-                    if (found != null) return found;
-                    int left = (int)(end - DateTime.Now).TotalMilliseconds;
-                    if (left <= 0) throw new TimeoutException("no such dialog; got: " + string.Join(" | ", texts.Skip(start)));
-                    Monitor.Wait(texts, left);
-                }
-            }
-        }
-
-        public static List<string> Since(int start) { lock (texts) return texts.Skip(start).ToList(); }
     }
 
     public static class Http

@@ -3,8 +3,9 @@
 //   under a self-signed certificate made at start). It answers by path, from the data file read at each request:
 //   comment-service (versions, comment lists), ext.nicovideo.jp and gdata.youtube.com (titles).
 // - 棒読みちゃん: prints each text it would speak and each clear.
+// - the tunnelling server of IxririoLib's RPC (TunnStub).
 // Each event is printed as one line on standard output; "ready" once everything listens.
-// Usage: Hosts [--data FILE] [--http PORT] [--bouyomi PORT] [--stdin-exit 1]
+// Usage: Hosts [--data FILE] [--http PORT] [--bouyomi PORT] [--tunn PORT] [--stdin-exit 1]
 // (--stdin-exit 1: ends when standard input closes, so that a caller's end ends it too.)
 using System.Net;
 using System.Net.Sockets;
@@ -18,7 +19,7 @@ public static class Program
     public static void Main(string[] args)
     {
         var opt = new Dictionary<string, string> {
-            ["--http"] = "18080", ["--bouyomi"] = "50001",
+            ["--http"] = "18080", ["--bouyomi"] = "50001", ["--tunn"] = "18081",
         };
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
@@ -27,6 +28,7 @@ public static class Program
         }
         Serve(int.Parse(opt["--http"]), HttpStub.Handle);
         Serve(int.Parse(opt["--bouyomi"]), BouyomiStub.Handle);
+        Serve(int.Parse(opt["--tunn"]), TunnStub.Handle);
         if (opt.ContainsKey("--stdin-exit"))
         {
             new Thread(() => { Console.In.ReadToEnd(); Environment.Exit(0); }) { IsBackground = true }.Start();
