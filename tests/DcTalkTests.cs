@@ -23,8 +23,7 @@ namespace Tests
 
         public ViewFixture()
         {
-            Hosts = HostsProcess.Shared;
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + HttpPort);
+            Hosts = HostsProcess.UseAsProxy();
 
             string ini = Path.Combine(Path.GetTempPath(), "dctalk_" + Guid.NewGuid().ToString("N") + ".ini");
             File.WriteAllText(ini, "[DcTalkConfig]\r\nmainPort=" + MainPort + "\r\nbouyomiAddr=127.0.0.1\r\nbouyomiPort=" + BouyomiPort + "\r\n");

@@ -56,7 +56,7 @@ namespace Tests
 
         private HostsProcess()
         {
-            string[] ports = { "--http", "" + HttpPort, "--bouyomi", "" + BouyomiPort, "--tunn", "" + TunnPort };
+            string[] ports = { "--http", "" + HttpPort, "--bouyomi", "" + BouyomiPort, "--tunn", "" + TunnPort, "--smtp", "" + SmtpPort };
             string dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/Hosts/bin/Debug/net10.0/Hosts.dll"));
             var info = new ProcessStartInfo("dotnet", "\"" + dll + "\" --stdin-exit 1 --data \"" + DataPath + "\" " + string.Join(" ", ports)) {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true,
@@ -67,6 +67,13 @@ namespace Tests
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             WaitFor(l => l == "ready", 20000);
+        }
+
+        /// <summary>Sends this process's web requests through the stand-ins' HTTP server, as http_proxy does for DcTalk.</summary>
+        public static HostsProcess UseAsProxy()
+        {
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + HttpPort);
+            return Shared;
         }
     }
 

@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Web;
 
@@ -27,6 +29,7 @@ public record HttpReply(int Status, string ContentType, byte[] Body, bool Gzip =
 public static class HttpStub
 {
     private static readonly Lazy<X509Certificate2> Certificate = new(CreateCertificate);
+    private static readonly JsonSerializerOptions Plain = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static void Handle(TcpClient client)
     {
@@ -67,7 +70,33 @@ public static class HttpStub
             return HttpReply.Text(TitleXml(data, path.Substring("/feeds/api/videos/".Length), "youtube",
                 "<entry xmlns=\"http://www.w3.org/2005/Atom\"><title>{0}</title></entry>",
                 "<errors><error><code>ResourceNotFoundException</code></error></errors>"), "text/xml");
+        if (path == "/license/check")
+            return HttpReply.Text(LicenseRefusal());
+        if (path == "/ajax/api/fcti")
+            return HttpReply.Text(SelectWork(data, req.Form), "application/json");
         return new HttpReply(404, "text/plain", Encoding.UTF8.GetBytes("not found: " + path));
+    }
+
+    // The licence check server always refuses: the hard key is not registered (time -1).
+    // "time_status_hash", hash = md5 hex of "time_status", as LibLicense.ParseCheckServerResult reads it.
+    private static string LicenseRefusal()
+    {
+        string body = "-1_0";
+        return body + "_" + Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(body)));
+    }
+
+    // The shift service's selectWork2: status 257 when mail and password don't match, else status 0 and the shifts on that date.
+    private static string SelectWork(JsonNode data, Dictionary<string, string> form)
+    {
+        JsonNode user = data["shiftUsers"]?.AsArray().FirstOrDefault(u =>
+            (string)u["mail"] == form.GetValueOrDefault("mail") && (string)u["password"] == form.GetValueOrDefault("password"));
+        if (form.GetValueOrDefault("method") != "selectWork2") return "{\"status\":1}";
+        if (user == null) return "{\"status\":257}";
+        var list = new JsonArray();
+        foreach (JsonNode shift in user["shifts"].AsArray().Where(w => w["date"].ToString() == form.GetValueOrDefault("date")))
+            list.Add(new JsonObject { ["himeName"] = (string)user["himeName"], ["date"] = (int)shift["date"],
+                ["fixTimeStart"] = (int)shift["fixTimeStart"], ["fixTimeEnd"] = (int)shift["fixTimeEnd"] });
+        return new JsonObject { ["status"] = 0, ["list"] = list }.ToJsonString(Plain);
     }
 
     private static JsonNode FindMovie(JsonNode data, string id, string site) =>
@@ -83,7 +112,7 @@ public static class HttpStub
             foreach (JsonNode c in movie["comments"].AsArray())
                 list.Add(new JsonArray(id, c["time"].ToString(), "", (string)c["text"], c["movieTime"].ToString()));
         }
-        return new JsonObject { ["list"] = list }.ToJsonString();
+        return new JsonObject { ["list"] = list }.ToJsonString(Plain);
     }
 
     private static string TitleXml(JsonNode data, string id, string site, string found, string missing)
