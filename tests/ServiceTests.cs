@@ -125,6 +125,7 @@ namespace Tests
             lines = hosts.Since(start);
             Assert.Contains("smtp mail from <shop@example.com> to <a@example.com>,<b@example.com>,<c@example.com>", lines);
             Assert.Contains(lines, l => l.StartsWith("smtp| To: ") && l.Contains("a@example.com") && !l.Contains("b@"));
+            Assert.Contains(lines, l => l.StartsWith("smtp| Cc: ") && l.Contains("b@example.com") && l.Contains("c@example.com"));
             Assert.Contains("本文", Body(lines));
         }
 
