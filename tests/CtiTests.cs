@@ -109,6 +109,7 @@ namespace Tests
             Assert.True(cti.Open("3", Cti.TYPE_BP));
             Feed(fifo, "3 0322223333");
             calls.WaitFor(l => l == "3 0322223333", 15000);
+            Assert.Equal(3, calls.Count);
             cti.Terminate();
         }
 

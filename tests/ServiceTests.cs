@@ -146,7 +146,6 @@ namespace Tests
         [Fact]
         public void NetHttpGetAndPost()
         {
-            HostsProcess.UseAsProxy();
             string url = "http://127.0.0.1:" + HostsProcess.HttpPort;
             Assert.Equal("02,03", NetHttp.Get(url + "/download/version/dctalk"));
             string gzipped = NetHttp.Get(url + "/filter/comment_get", new Dictionary<string, string> { { "movieId", "tube1" }, { "none", null } });

@@ -2,7 +2,8 @@
  * Stand-in for SAXA's BP driver MTMWAPI.dll (the four calls BpSaxaLib makes), mapped by IxririoLib.dll.config.
  * Incoming calls come from a FIFO whose path is the environment variable MTMWAPI_FIFO (default /tmp/mtmwapi.fifo),
  * one line each: "<line number> <caller's number>", e.g. "3 0312345678" (an empty number for 非通知).
- * MTMW_Open makes the FIFO when it is missing and gives a handle (-1 when it can't be opened); MTMW_ReceiveEvent waits
+ * MTMW_Open makes the FIFO when it is missing, drops the calls that came while closed and gives a handle (-1 when it
+ * can't be opened); MTMW_ReceiveEvent waits
  * for the next line (-1 once the handle is closed); MTMW_EventLine reads line[0] and the number from that event's data.
  */
 #include <errno.h>
@@ -35,6 +36,12 @@ int MTMW_Open(void)
     if (mkfifo(path, 0666) != 0 && errno != EEXIST) return -1;
     /* read and write, so that the FIFO stays open between writers */
     if ((fd = open(path, O_RDWR | O_NONBLOCK)) < 0) return -1;
+    pthread_mutex_lock(&lock);
+    if (fifo_fd >= 0) {
+        unsigned char c;
+        while (read(fifo_fd, &c, 1) == 1) {}
+    }
+    pthread_mutex_unlock(&lock);
     pthread_mutex_lock(&lock);
     if (fifo_fd >= 0) close(fifo_fd);
     fifo_fd = fd;
