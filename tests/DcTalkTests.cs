@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -16,7 +15,7 @@ namespace Tests
     /// <summary>ViewMain built as Program builds it, from an ini of the test's, with the stand-in hosts as proxy.</summary>
     public sealed class ViewFixture : IDisposable
     {
-        public const int MainPort = 29248, HttpPort = HostsProcess.HttpPort, BouyomiPort = HostsProcess.BouyomiPort;
+        public const int MainPort = 29248, BouyomiPort = HostsProcess.BouyomiPort;
         public readonly HostsProcess Hosts;
         public ViewMain View;
         public readonly int DialogsAtStart;
