@@ -204,6 +204,39 @@ namespace Tests
         }
 
         [Fact]
+        public void KeitaiJoinsLineSplitAcrossReads()
+        {
+            string dev = Path.Combine(Path.GetTempPath(), "ttyKeitai_" + Guid.NewGuid().ToString("N"));
+            var pair = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + dev + " pty,raw,echo=0,link=" + dev + "b") { UseShellExecute = false });
+            for (int i = 0; i < 50 && !File.Exists(dev + "b"); i++) Thread.Sleep(100);
+            var cti = new Cti();
+            Lines calls = Listen(cti);
+            try
+            {
+                Assert.True(cti.Open(dev, Cti.TYPE_KEITAI));
+                var readers = (System.Collections.IDictionary)typeof(Cti).GetField("port2Reader", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(cti);
+                var reader = (Ixririo.Lib.Cti.CtiPortReaderBase)readers[dev];
+                using (var far = new FileStream(dev + "b", FileMode.Open, FileAccess.Write))
+                {
+                    foreach (string part in new[] { "+CLIP: \"0801", "2345678\",129,\"\",,\"\",0\r\n" })
+                    {
+                        byte[] bytes = Encoding.ASCII.GetBytes(part);
+                        far.Write(bytes, 0, bytes.Length);
+                        far.Flush();
+                        Thread.Sleep(300);
+                        reader.DataReceived();  // as SerialPort's DataReceived event would, which Mono never raises
+                    }
+                }
+                Assert.Equal(new[] { dev + " 08012345678" }, calls.Since(0));
+            }
+            finally
+            {
+                cti.Terminate();
+                pair.Kill();
+            }
+        }
+
+        [Fact]
         public void SpecialNumbersAreNotValid()
         {
             Assert.True(Cti.IsValidNumber("0312345678"));

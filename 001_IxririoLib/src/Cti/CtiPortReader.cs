@@ -625,9 +625,13 @@ namespace Ixririo.Lib.Cti
             while (pos < readLength)
             {
                 int idx = FindNL(pos, readLength);
-                if (idx == -1) break;
-
                 timeReadStart = now;
+                if (idx == -1)
+                {
+                    AddBytes(pos, readLength - 1);
+                    break;
+                }
+
                 AddBytes(pos, idx);
                 ProcessLine();
                 pos = idx + 1;
