@@ -18,6 +18,7 @@ namespace Tests
         {
             Add("received " + connId + " " + name + " " + args[0]);
             if (name == "fail") throw new InvalidOperationException("失敗：" + args[0]);
+            if (name == "version") return new Version(1, 0);
             return "re:" + args[0];
         }
     }
@@ -109,6 +110,38 @@ namespace Tests
             RpcClient c = Connect(new RpcClientCallback(), port2);
             Assert.Equal("re:4", c.SendAndReceive("echo", 4));
             server.Stop();
+        }
+
+        /// <summary>Only messages, their plain values and exceptions are read back: another type closes the connection (or is dropped by a tunnelled server).</summary>
+        [Fact]
+        public void OtherTypesAreNotRead()
+        {
+            int port = portNext++;
+            var scb = new RpcServerCallback();
+            var server = new RpcServer(scb);
+            server.Start(port, 5);
+            RpcClient c = Connect(new RpcClientCallback(), port);
+            Assert.Equal("re:1", c.SendAndReceive("echo", 1));
+            Assert.Throws<Exception>(() => c.SendAndReceive("echo", new Version(1, 0)));
+            Assert.False(c.IsConnecting());
+            c = Connect(new RpcClientCallback(), port);
+            Assert.Throws<Exception>(() => c.SendAndReceive("version", "x"));
+            Assert.False(c.IsConnecting());
+            server.Stop();
+
+            Assert.NotNull(HostsProcess.Shared);  // the tunnelling server stand-in
+            server = new RpcServer(scb, false);
+            server.ChangeMaxNumClient(5);
+            server.StartTunn("127.0.0.1", HostsProcess.TunnPort, "owner-types");
+            c = Connect(new RpcClientCallback(), HostsProcess.TunnPort, "owner-types");
+            int start = scb.Count;
+            c.Send("note", new Version(2, 0));
+            c.Send("note", "後");
+            scb.WaitFor(l => l.EndsWith(" note 後"), 5000, start);
+            Assert.DoesNotContain(scb.Since(start), l => l.Contains("2.0"));
+            Assert.Throws<Exception>(() => c.SendAndReceive("version", "x"));
+            Assert.False(c.IsConnecting());
+            server.StopTunn();
         }
 
         [Fact]

@@ -120,7 +120,9 @@ namespace Tests
             Assert.Contains("さくらさんが出勤です。", Body(lines));
 
             start = hosts.Count;
-            mail.Send(new List<string> { "a@example.com", "b@example.com", "c@example.com" }, "件名", "本文");
+            var addrList = new List<string> { "a@example.com", "b@example.com", "c@example.com" };
+            mail.Send(addrList, "件名", "本文");
+            Assert.Equal(3, addrList.Count);
             hosts.WaitFor(l => l == "smtp end", 10000, start);
             lines = hosts.Since(start);
             Assert.Contains("smtp mail from <shop@example.com> to <a@example.com>,<b@example.com>,<c@example.com>", lines);

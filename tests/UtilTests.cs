@@ -236,6 +236,8 @@ namespace Tests
             combo2.Items.AddRange(new object[] { "x", "1", "list" });
             ViewUtil.SelectCombo(combo2, list, objs);
             Assert.Equal(2, combo2.SelectedIndex);
+            ViewUtil.SelectCombo(combo2, 1, objs);  // an equal value, boxed anew
+            Assert.Equal(1, combo2.SelectedIndex);
             ViewUtil.SelectCombo(combo2, new object(), objs);
             Assert.Equal(0, combo2.SelectedIndex);
             combo2.SelectedIndex = 1;

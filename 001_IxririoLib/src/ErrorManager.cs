@@ -39,9 +39,9 @@ namespace Ixririo.Lib
         public static void HandleError(string message, Exception e)
         {
             if (e != null)
-                logger.Warn(message, e);
+                logger.Error(message, e);
             else
-                logger.Warn(message);
+                logger.Error(message);
 
             if (already) return;
             already = true;

@@ -84,6 +84,7 @@ namespace Ixririo.Lib {
         public void Send (string toAddr, List<string> ccList, string subject, string body) {
             if (TextUtil.IsEmpty(toAddr)) {
                 if (ccList.Count == 0) return;
+                ccList = new List<string>(ccList);
                 toAddr = ccList[0];
                 ccList.RemoveAt(0);
             }
@@ -96,8 +97,7 @@ namespace Ixririo.Lib {
                 }
                 mailMsg.Subject = ConvertBase64Subject(Encoding.GetEncoding("csISO2022JP"), subject);
                 mailMsg.Body = body;
-                {
-                    var client = new SmtpClient();
+                using (var client = new SmtpClient()) {
                     client.Host = this.smtpHost;
                     client.Port = this.smtpPort;
                     if (TextUtil.IsNotEmpty(this.authId) && TextUtil.IsNotEmpty(this.authPassword)) {

@@ -56,7 +56,7 @@ namespace Ixririo.Lib {
 
         private static object LoadInternal(string filePath, Type type) {
             var serializer = new XmlSerializer(type);
-            using (var reader = new FileStream(filePath, FileMode.Open)) {
+            using (var reader = new FileStream(filePath, FileMode.Open, FileAccess.Read)) {
                 return serializer.Deserialize(reader);
             }
         }

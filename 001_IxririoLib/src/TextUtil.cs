@@ -25,7 +25,7 @@ namespace Ixririo.Lib {
         }
 
         public static string CutDown(string str, int length) {
-            if (str.Length < length) {
+            if (str.Length <= length) {
                 return str;
             }
             return str.Substring(0, length - 2) + "..";

@@ -76,7 +76,7 @@ namespace Ixririo.Lib {
 
         public static void SelectCombo(ComboBox combo, object value, List<object> list) {
             for (int i = 0; i < list.Count; i++) {
-                if (list[i] == value) {
+                if (Equals(list[i], value)) {
                     combo.SelectedIndex = i;
                     return;
                 }

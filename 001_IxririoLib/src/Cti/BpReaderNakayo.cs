@@ -23,6 +23,7 @@ namespace Ixririo.Lib.Cti
         private readonly Cti.OnCalledBp onCalled;
         private readonly Socket sockServer;
         private bool isOpen;
+        private bool isTerminated;
 
         internal BpReaderNakayo(Cti.OnCalledBp onCalled, int port)
         {
@@ -49,6 +50,7 @@ namespace Ixririo.Lib.Cti
         public void Terminate()
         {
             this.isOpen = false;
+            this.isTerminated = true;
             this.sockServer.Close();
         }
 
@@ -63,7 +65,7 @@ namespace Ixririo.Lib.Cti
                 }
                 catch (Exception e)
                 {
-                    if (!this.sockServer.Connected)
+                    if (this.isTerminated)
                     {
                         break;
                     }

@@ -27,7 +27,9 @@ namespace Ixririo.Lib.Net {
         private readonly NotifyClosed closed;
         
         // 送受信データ領域
-        private readonly IFormatter formatter = new BinaryFormatter();
+        private readonly IFormatter formatter = new BinaryFormatter() { Binder = new MessageBinder() };
+        
+        private const int MAX_SIZE = 16 * 1024 * 1024;  // 受信するメッセージの最大サイズ
         
         private static readonly ILog logger = LogManager.GetLogger(typeof(Conn));
 
@@ -82,6 +84,9 @@ namespace Ixririo.Lib.Net {
                         int size = BytesUtil.BytesToInt32(this.bufRecv, 0);
                         if (logger.IsDebugEnabled) {
                             logger.Debug("recv : size=" + size);
+                        }
+                        if (size < 0 || MAX_SIZE < size) {
+                            throw new SerializationException("size : " + size);
                         }
                         byte[] buf = new byte[size];
                         SocketUtil.ReadBytes(this.stream, buf, 0, size);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Ixririo.Lib.Net
 {
@@ -53,6 +54,22 @@ namespace Ixririo.Lib.Net
 		{
 			return String.Format("Message[{0}, {1}, {2}, {3}]",
 					type, reqId, name, args == null ? 0 : args.Length);
+		}
+	}
+
+	// 受信データの復元で許可する型 : メッセージと例外（Dataを含む）. 基本型・文字列・それらの配列はここを通らない
+	internal class MessageBinder : SerializationBinder
+	{
+		private static readonly Type typeExceptionData = new Exception().Data.GetType();
+
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			Type type = Type.GetType(typeName + ", " + assemblyName);
+			if (type != null && (type == typeof(Message) || type == typeof(Message.TYPE) || typeof(Exception).IsAssignableFrom(type)
+					|| type == typeExceptionData || type.DeclaringType == typeExceptionData)) {
+				return type;
+			}
+			throw new SerializationException("not allowed : " + typeName);
 		}
 	}
 }

@@ -26,6 +26,7 @@ namespace Ixririo.Lib.Net
 			HttpWebResponse res = (HttpWebResponse)req.GetResponse();
 
 			if (res.StatusCode != HttpStatusCode.OK) {
+				res.Close();
 				return null;
 			}
 

@@ -80,9 +80,14 @@ namespace Ixririo.Lib.Net
 			msg.dataList = new byte[2][];
 			msg.SetStr(ownerId, 0);
 			msg.SetStr(GetLocalAddr(), 1);
-			msg.WriteTo(stream);
-			
-			MessageTunn recvMsg = MessageTunn.ReadFrom(stream);
+			MessageTunn recvMsg;
+			try {
+				msg.WriteTo(stream);
+				recvMsg = MessageTunn.ReadFrom(stream);
+			} catch {
+				SocketUtil.CloseSocket(sock);
+				throw;
+			}
 			MessageTunn.STATUS status = (MessageTunn.STATUS)recvMsg.GetUint16(1);
 			string errMsg;
 

@@ -13,7 +13,7 @@ namespace Ixririo.Lib.Net
 {
 	public class RpcServer
 	{
-		private static readonly IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+		private static readonly IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter() { Binder = new MessageBinder() };
 		private static readonly log4net.ILog logger = LogManager.GetLogger(typeof(Conn));
 
 		private readonly IRpcCallbackServer callback;
@@ -135,9 +135,14 @@ namespace Ixririo.Lib.Net
 			MessageTunn msg = new MessageTunn(MessageTunn.TYPE.INIT_SERVER_TUNN);
 			msg.dataList = new byte[1][];
 			msg.SetStr(ownerIdTunn, 0);
-			msg.WriteTo(stream);
-			
-			MessageTunn recvMsg = MessageTunn.ReadFrom(stream);
+			MessageTunn recvMsg;
+			try {
+				msg.WriteTo(stream);
+				recvMsg = MessageTunn.ReadFrom(stream);
+			} catch {
+				SocketUtil.CloseSocket(sock);
+				throw;
+			}
 			MessageTunn.STATUS status = (MessageTunn.STATUS)recvMsg.GetUint16(1);
 			string errMsg;
 

@@ -16,6 +16,7 @@ namespace Ixririo.Lib.Net {
             socket.SetSocketOption(System.Net.Sockets.SocketOptionLevel.Socket, System.Net.Sockets.SocketOptionName.SendTimeout, 10000);
             IAsyncResult result = socket.BeginConnect(addr, port, null, null);
             if (!result.AsyncWaitHandle.WaitOne(10000, true) || !socket.Connected) {
+                socket.Close();
                 serverName = serverName == null ? "サーバー" : serverName;
                 throw new Exception(serverName + "に接続できませんでした。");
             }
