@@ -35,7 +35,10 @@ namespace DcTalk
                 }
                 lock (titleCache)
                 {
-                    titleCache[id] = title;
+                    if (title != "不明")
+                    {
+                        titleCache[id] = title;
+                    }
                 }
             }
             return new MovieInfo(id, title, isNico);

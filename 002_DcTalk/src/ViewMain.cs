@@ -258,7 +258,7 @@ namespace DcTalk
             movieTime /= 100;
 
             StringBuilder sb = new StringBuilder();
-            if (3600 < movieTime)
+            if (3600 <= movieTime)
             {
                 int hour = movieTime / 3600;
                 movieTime = movieTime % 3600;
