@@ -41,6 +41,16 @@ namespace Tests
             return client;
         }
 
+        /// <summary>A server behind the tunnelling server stand-in, for ownerId owner.</summary>
+        private static RpcServer StartTunn(RpcServerCallback scb, int maxNumClient, string owner)
+        {
+            Assert.NotNull(HostsProcess.Shared);
+            var server = new RpcServer(scb, false);
+            server.ChangeMaxNumClient(maxNumClient);
+            server.StartTunn("127.0.0.1", HostsProcess.TunnPort, owner);
+            return server;
+        }
+
         /// <summary>The calls that both ways share: request and reply, error, messages both ways, closes.</summary>
         private static void Exchange(RpcServer server, RpcServerCallback scb, int port, string owner)
         {
@@ -129,10 +139,7 @@ namespace Tests
             Assert.False(c.IsConnecting());
             server.Stop();
 
-            Assert.NotNull(HostsProcess.Shared);  // the tunnelling server stand-in
-            server = new RpcServer(scb, false);
-            server.ChangeMaxNumClient(5);
-            server.StartTunn("127.0.0.1", HostsProcess.TunnPort, "owner-types");
+            server = StartTunn(scb, 5, "owner-types");
             c = Connect(new RpcClientCallback(), HostsProcess.TunnPort, "owner-types");
             int start = scb.Count;
             c.Send("note", new Version(2, 0));
@@ -147,11 +154,8 @@ namespace Tests
         [Fact]
         public void TunnelledCalls()
         {
-            Assert.NotNull(HostsProcess.Shared);  // the tunnelling server stand-in
             var scb = new RpcServerCallback();
-            var server = new RpcServer(scb, false);
-            server.ChangeMaxNumClient(5);
-            server.StartTunn("127.0.0.1", HostsProcess.TunnPort, "owner-calls");
+            RpcServer server = StartTunn(scb, 5, "owner-calls");
             Assert.True(server.IsConnectedTunn());
             Exchange(server, scb, HostsProcess.TunnPort, "owner-calls");
             scb.WaitFor(l => l == "tunn closed");
@@ -160,11 +164,8 @@ namespace Tests
         [Fact]
         public void TunnelledRefusalsAndLimit()
         {
-            Assert.NotNull(HostsProcess.Shared);  // the tunnelling server stand-in
             var scb = new RpcServerCallback();
-            var server = new RpcServer(scb, false);
-            server.ChangeMaxNumClient(1);
-            server.StartTunn("127.0.0.1", HostsProcess.TunnPort, "owner-limits");
+            RpcServer server = StartTunn(scb, 1, "owner-limits");
             var e = Assert.Throws<Exception>(() => new RpcServer(new RpcServerCallback(), false).StartTunn("127.0.0.1", HostsProcess.TunnPort, "owner-limits"));
             Assert.Equal("トンネリングサーバーには、サーバーが一台のみ接続できます。", e.Message);
             e = Assert.Throws<Exception>(() => Connect(new RpcClientCallback(), HostsProcess.TunnPort, "owner-none"));

@@ -80,14 +80,7 @@ namespace Ixririo.Lib.Net
 			msg.dataList = new byte[2][];
 			msg.SetStr(ownerId, 0);
 			msg.SetStr(GetLocalAddr(), 1);
-			MessageTunn recvMsg;
-			try {
-				msg.WriteTo(stream);
-				recvMsg = MessageTunn.ReadFrom(stream);
-			} catch {
-				SocketUtil.CloseSocket(sock);
-				throw;
-			}
+			MessageTunn recvMsg = TunnUtil.Init(msg, sock, stream);
 			MessageTunn.STATUS status = (MessageTunn.STATUS)recvMsg.GetUint16(1);
 			string errMsg;
 

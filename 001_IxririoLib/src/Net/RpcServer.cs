@@ -135,14 +135,7 @@ namespace Ixririo.Lib.Net
 			MessageTunn msg = new MessageTunn(MessageTunn.TYPE.INIT_SERVER_TUNN);
 			msg.dataList = new byte[1][];
 			msg.SetStr(ownerIdTunn, 0);
-			MessageTunn recvMsg;
-			try {
-				msg.WriteTo(stream);
-				recvMsg = MessageTunn.ReadFrom(stream);
-			} catch {
-				SocketUtil.CloseSocket(sock);
-				throw;
-			}
+			MessageTunn recvMsg = TunnUtil.Init(msg, sock, stream);
 			MessageTunn.STATUS status = (MessageTunn.STATUS)recvMsg.GetUint16(1);
 			string errMsg;
 

@@ -48,6 +48,18 @@ namespace Ixririo.Lib.Net
 			}
 		}
 
+		// トンネリングサーバーへ初期化要求を送り、その結果を受け取る. 失敗したときはソケットを閉じる
+		internal static MessageTunn Init(MessageTunn message, System.Net.Sockets.Socket sock, Stream stream)
+		{
+			try {
+				message.WriteTo(stream);
+				return MessageTunn.ReadFrom(stream);
+			} catch {
+				SocketUtil.CloseSocket(sock);
+				throw;
+			}
+		}
+
 		internal static void SendMessaegToAll(Message message, Stream stream)
 		{
 			SendMessage(-1, message, stream);
