@@ -8,7 +8,7 @@ dotnet stubs/Hosts/bin/Debug/net10.0/Hosts.dll --http "$HTTP_PORT" &
 HOSTS_PID=$!
 trap 'kill $HOSTS_PID 2>/dev/null' EXIT
 sleep 2
-cd 002_DcTalk/bin/Debug/net48
+cd DcTalk/bin/Debug/net48
 export http_proxy=http://127.0.0.1:$HTTP_PORT MONO_IOMAP=all
 if [ -z "$DISPLAY" ]; then
     xvfb-run -a -s "-screen 0 1024x768x24" mono DcTalk.exe "$@"
