@@ -155,7 +155,7 @@ namespace Ixririo.Lib.Net {
 		}
 
 	    // 各プロトコルがsendで返ってくる通信障害時の対応.(通知先の存在しないすべての通信障害。)(もう、各プロトコルでやるのは面倒なのでこっちで)
-		internal void SendIgnroeException(Message message)
+		internal void SendIgnoreException(Message message)
 		{
 			try	{
 				this.Send(message);

@@ -27,7 +27,7 @@ namespace Ixririo.Lib.Net
 			Message.TYPE type = message.type;
 			if (type == Message.TYPE.ALIVE) {
 				Message msg = Message.CreateAlive();
-				conn.SendIgnroeException(msg);
+				conn.SendIgnoreException(msg);
 				return;
 			}
 
@@ -140,12 +140,12 @@ namespace Ixririo.Lib.Net
 
 			Message request = Message.CreateRequest(name, args);
 			long reqId = request.reqId;
-			object target = SetMoitorTarget(reqId);
+			object target = SetMonitorTarget(reqId);
 			using (MonitorEx monitor = new MonitorEx(target)) {
 				conn.Send(request);
 				bool received = monitor.Wait(20000);
 				Message response = GetResponse(reqId);
-				RemoveMoitorTarget(reqId);
+				RemoveMonitorTarget(reqId);
 				RemoveResponse(reqId);
 				
 				if (received) {
@@ -166,7 +166,7 @@ namespace Ixririo.Lib.Net
 		#endregion
 
 		#region ManageConnStatus
-		private object SetMoitorTarget(long reqId)
+		private object SetMonitorTarget(long reqId)
 		{
 			lock (reqId2MonitorTarget) {
 				Object target = new byte[0];
@@ -196,15 +196,15 @@ namespace Ixririo.Lib.Net
 		
 		private List<object> GetMonitorTargetAll() {
 			lock (reqId2MonitorTarget) {
-				List<object> iList = new List<object>();
+				List<object> list = new List<object>();
 				foreach (object target in reqId2MonitorTarget.Values) {
-					iList.Add(target);
+					list.Add(target);
 				}
-				return iList;
+				return list;
 			}
 		}
 		
-		private void RemoveMoitorTarget(long reqId) {
+		private void RemoveMonitorTarget(long reqId) {
 			lock (reqId2MonitorTarget) {
 				reqId2MonitorTarget.Remove(reqId);
 			}

@@ -164,7 +164,7 @@ namespace Ixririo.Lib.Net
 			streamTunn = stream;
 			
 			Thread recvTunnTh = new Thread(RecvTunnLoop);
-			recvTunnTh.Name = "RecvTunntLoop";
+			recvTunnTh.Name = "RecvTunnLoop";
 			recvTunnTh.IsBackground = true;
 			recvTunnTh.Start();
 		}
@@ -229,7 +229,7 @@ namespace Ixririo.Lib.Net
 						}
 						
 						Message message = Message.CreateAlive();
-						conn.SendIgnroeException(message);
+						conn.SendIgnoreException(message);
 					}
 				} catch (Exception e) {
 					logger.Warn("check alive failed", e);
@@ -254,16 +254,14 @@ namespace Ixririo.Lib.Net
 						}
 						connId = Interlocked.Decrement(ref connIdNext);
 						
-						Socket remoteSock = socket;
 						NetworkStream stream = new NetworkStream(socket);
-						bool isTunn = false;
 						Conn.NotifyReceived notifyReceived = delegate(Message message) {
 							NotifyReceived(connId, message);
 						};
 						Conn.NotifyClosed notifyClosed = delegate(bool isTunnClosed) {
 							NotifyClosed(connId);
 						};
-						Conn conn = new Conn(remoteSock, stream, isTunn,
+						Conn conn = new Conn(socket, stream, false,
 								notifyReceived, notifyClosed);
 						
 						cid2Conn[connId] = conn;
@@ -336,8 +334,7 @@ namespace Ixririo.Lib.Net
 
 						Stream gzipStream = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
 						try {
-							Object obj = formatter.Deserialize(gzipStream);
-							Message message2 = (Message)obj;
+							Message message2 = (Message)formatter.Deserialize(gzipStream);
 							NotifyReceived(connId3, message2);
 						} catch (SerializationException e) {
 							logger.Warn("Deserialize failed : " + connId3 + ", " + data.Length, e);
@@ -369,7 +366,7 @@ namespace Ixririo.Lib.Net
 				if (conn == null) {
 					return;
 				}
-				conn.SendIgnroeException(message);
+				conn.SendIgnoreException(message);
 			} else {
 				if (sockTunn == null) {
 					return;
@@ -409,12 +406,12 @@ namespace Ixririo.Lib.Net
 			Message message = Message.CreateMessage(name, args);
 			
 			if (sockTunn != null) {
-				TunnUtil.SendMessaegToAll(message, streamTunn);
+				TunnUtil.SendMessageToAll(message, streamTunn);
 			}
 			
 			List<Conn> list = GetConnAll();
 			foreach (Conn conn in list) {
-				conn.SendIgnroeException(message);
+				conn.SendIgnoreException(message);
 			}
 		}
 		

@@ -60,7 +60,7 @@ namespace Ixririo.Lib.Net
 			}
 		}
 
-		internal static void SendMessaegToAll(Message message, Stream stream)
+		internal static void SendMessageToAll(Message message, Stream stream)
 		{
 			SendMessage(-1, message, stream);
 		}
