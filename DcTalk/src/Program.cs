@@ -32,14 +32,14 @@ namespace DcTalk
             }
 
             // 設定ファイルを読み込む
-            string si_path = Ixririo.Lib.PathUtil.GetPathOfExeDir("動画コメントTalk.ini");
-            if (!System.IO.File.Exists(si_path))
+            string configPath = Ixririo.Lib.PathUtil.GetPathOfExeDir("動画コメントTalk.ini");
+            if (!System.IO.File.Exists(configPath))
             {
                 Ixririo.Lib.ErrorManager.HandleError(
-                    "設定ファイルが存在しません。：" + si_path, null);
+                    "設定ファイルが存在しません。：" + configPath, null);
             }
             DcTalkConfig config = new DcTalkConfig();
-            Ixririo.Lib.ConfigReader.ReadConfigFile(config, si_path);
+            Ixririo.Lib.ConfigReader.ReadConfigFile(config, configPath);
 
             System.Windows.Forms.Application.Run(new ViewMain());
         }

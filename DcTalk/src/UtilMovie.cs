@@ -126,7 +126,6 @@ namespace DcTalk
                 string dateStr = x.GetAttribute("date") + "000"; // msec
                 long date = long.Parse(dateStr);
                 string str = x.FirstChild.Value;
-                string mail = x.GetAttribute("mail");
                 string vposStr = x.GetAttribute("vpos");
                 int vpos = int.Parse(vposStr);
                 Comment comment = new Comment(vpos, str, DateTimeUtil.FromLong(date));

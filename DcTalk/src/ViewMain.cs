@@ -201,9 +201,9 @@ namespace DcTalk
             StreamReader sr = new StreamReader(req.InputStream, Encoding.UTF8);
             string body = sr.ReadToEnd();
             string[] splits = body.Split('&');
-            foreach (string params_ in splits)
+            foreach (string param in splits)
             {
-                string[] paramParts = params_.Split('=');
+                string[] paramParts = param.Split('=');
                 if (paramParts.Length >= 2)
                 {
                     ret[paramParts[0]] = HttpUtility.UrlDecode(paramParts[1]);

@@ -141,7 +141,7 @@ namespace Ixririo.Lib
             }
             else
             {
-                return (int)b;
+                return b;
             }
         }
 

@@ -67,8 +67,8 @@ namespace Ixririo.Lib
         {
             if (Directory.Exists(pathSource))
             {
-                string slashDirs = Path.GetFileName(pathSource);
-                string strTrueDest = Path.Combine(pathDest, slashDirs);
+                string dirName = Path.GetFileName(pathSource);
+                string strTrueDest = Path.Combine(pathDest, dirName);
 
                 if (!Directory.Exists(strTrueDest))
                 {

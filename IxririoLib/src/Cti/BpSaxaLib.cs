@@ -111,7 +111,7 @@ namespace Ixririo.Lib.Cti
                     {
                         continue;
                     }
-                    int rc = MTMW_ReceiveEvent(h, data, 256, ref dataLen, -1);
+                    int rc = MTMW_ReceiveEvent(h, data, data.Length, ref dataLen, -1);
                     if (rc == -1)
                     {
                         this.Wait5();

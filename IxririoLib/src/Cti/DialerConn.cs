@@ -80,9 +80,9 @@ namespace Ixririo.Lib.Cti
             {
                 logger.Info("write : " + this.portName + ", " + cmd);
             }
-            byte[] LF = new byte[] { 0x0D };
+            byte[] CR = new byte[] { 0x0D };
             this.port.Write(cmd);
-            this.port.Write(LF, 0, LF.Length);
+            this.port.Write(CR, 0, CR.Length);
             this.port.BaseStream.Flush();
             DateTime s = DateTime.Now;
             while (true)
